@@ -1,0 +1,165 @@
+using System;
+
+using System.Windows.Forms;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using WiimoteLib;
+using System.Timers;
+using motiontracking;
+using GestionBluetooth;
+
+
+namespace WindowsApplication3
+{
+    class WiiMoteConnection
+    {
+        public delegate void WiiMoteConnectionChangedHandler(object sender, OnWiiMoteConnectionChangedEventArgs e);
+        public event WiiMoteConnectionChangedHandler WiiMoteConnectionChanged;
+
+        public void Connect()
+        {
+
+            DialogResult result = MessageBox.Show(@"Press simultaneously on the ""1"" and ""2"" buttons of the wiimotes", "WiiMotes connection", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
+            BluetoothPeriph btPeriph = new BluetoothPeriph(IntPtr.Zero, 0x0001);
+            int nbWiiMoteConnected=0;
+
+            //DISCONNECT ALL KNOWN WII
+            for (int nWii = 0; nWii < btPeriph.ListePeriph.Count; nWii++)
+            {
+                // Only entries with this exact device name are handled; every other Bluetooth
+                // device is left untouched.
+                if (btPeriph.ListePeriph[nWii].szName.Equals("Nintendo RVL-CNT-01"))
+                {
+                    // Paired but idle controllers are dropped so they can pair again; ones already
+                    // connected are only counted toward the target of two.
+                    if(btPeriph.ListePeriph[nWii].fRemembered && !btPeriph.ListePeriph[nWii].fConnected)
+                    {
+                        try
+                        {
+                            btPeriph.DeconnecterPeripherique(IntPtr.Zero, btPeriph.ListePeriph[nWii]);
+                        }
+                        catch
+                        {
+                            Console.Out.WriteLine("Error during the WiiMote disconnection");
+                        }
+                    }
+                    else if (btPeriph.ListePeriph[nWii].fConnected)
+                        nbWiiMoteConnected++;
+                }
+            }
+            int boucleEssai = 0;
+
+            // Runs at most two passes, since boucleEssai counts up to 2. It stops early once two
+            // controllers are linked or the user cancels.
+            while ((result == DialogResult.OK) && (nbWiiMoteConnected<2)&&(boucleEssai<2))
+            {
+                // The count restarts each pass because the device list is enumerated again from
+                // scratch below.
+                nbWiiMoteConnected = 0;
+                //CONNECT ALL UNKNOWN WII
+                btPeriph = new BluetoothPeriph(IntPtr.Zero, 0x0007);
+
+                for (int nWii = 0; nWii < btPeriph.ListePeriph.Count; nWii++)
+                {
+                    if (btPeriph.ListePeriph[nWii].szName.Equals("Nintendo RVL-CNT-01"))
+                    {
+                        // Only controllers that are neither paired nor connected get a connection
+                        // attempt. A failed attempt is logged and the loop moves on.
+                        if(!btPeriph.ListePeriph[nWii].fRemembered && !btPeriph.ListePeriph[nWii].fConnected)
+                        {
+                            try
+                            {
+
+                                // This is the Bluetooth HID service UUID that the controllers are
+                                // connected through.
+                                btPeriph.ConnecterPeripherique(IntPtr.Zero, btPeriph.ListePeriph[nWii], new Guid("00001124-0000-1000-8000-00805F9B34FB"));
+
+                            }
+                            catch
+                            {
+                                Console.Out.WriteLine("Error during the WiiMote connection");
+                            }
+                        }
+                        // This counts controllers connected before this pass as well as ones just
+                        // linked in it.
+                        if(btPeriph.ListePeriph[nWii].fConnected)
+                            nbWiiMoteConnected++;
+                    }
+                }
+                boucleEssai++;
+                if ((boucleEssai > 1) && (nbWiiMoteConnected < 2))
+                    result = MessageBox.Show(@"Press simultaneously on the ""1"" and ""2"" buttons of the wiimotes", "WiiMotes connection", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
+
+            }
+
+            
+
+
+
+        }
+
+
+        public void Disconnect()
+        {
+            BluetoothPeriph btPeriph = new BluetoothPeriph(IntPtr.Zero, 0x0001);
+            int nWii = 0;
+
+            // The index moves on only for entries that are skipped. After a disconnect attempt,
+            // the same index is looked at again.
+            while ((btPeriph.ListePeriph.Count > 0) && (nWii < btPeriph.ListePeriph.Count))
+            {
+                if (btPeriph.ListePeriph[nWii].szName.Equals("Nintendo RVL-CNT-01"))
+                {
+                    if (btPeriph.ListePeriph[nWii].fRemembered || btPeriph.ListePeriph[nWii].fConnected)
+                    {
+                        try
+                        {
+                            btPeriph.DeconnecterPeripherique(IntPtr.Zero, btPeriph.ListePeriph[nWii]);
+                        }
+                        catch
+                        {
+                            Console.Out.WriteLine("Error during the WiiMote disconnection");
+                        }
+                    }
+                    else
+                        nWii++;
+
+                }
+                else
+                    nWii++;
+            }
+        }
+
+        public void RaiseWiiMoteConnectionChangedEvent(OnWiiMoteConnectionChangedEventArgs e)
+        {
+            if (WiiMoteConnectionChanged != null)
+            {
+                lock (WiiMoteConnectionChanged)
+                {
+                    WiiMoteConnectionChanged((object)this, e);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Carries the number of connected controllers to WiiMoteConnectionChanged handlers.
+    /// </summary>
+    class OnWiiMoteConnectionChangedEventArgs : System.EventArgs
+    {
+        private int nbWiiMoteConnected;
+
+        public OnWiiMoteConnectionChangedEventArgs(int nbWiiMoteConnectedTemp)
+        {
+            nbWiiMoteConnected = nbWiiMoteConnectedTemp;
+        }
+
+        public int NbWiiMoteConnected
+        {
+            get
+            {
+                return nbWiiMoteConnected;
+            }
+        }
+    }
+}
