@@ -139,8 +139,8 @@ namespace webcamtracking
                         // The first key is the leftmost spot and the last is the rightmost. With
                         // only one spot, both entries come from the same rectangle. With none, the
                         // list stays empty.
-                        diodesPositionList.Add(new Point((sortedRectangleList.Values[0].Left + sortedRectangleList.Values[0].Width) / 2, (sortedRectangleList.Values[0].Bottom + sortedRectangleList.Values[0].Height) / 2));
-                        diodesPositionList.Add(new Point((sortedRectangleList.Values[sortedRectangleList.Count - 1].Left + sortedRectangleList.Values[sortedRectangleList.Count - 1].Width) / 2, (sortedRectangleList.Values[sortedRectangleList.Count - 1].Bottom + sortedRectangleList.Values[sortedRectangleList.Count - 1].Height) / 2));
+                        diodesPositionList.Add(new Point((sortedRectangleList.Values[0].Left + sortedRectangleList.Values[0].Right) / 2, (sortedRectangleList.Values[0].Top + sortedRectangleList.Values[0].Bottom) / 2));
+                        diodesPositionList.Add(new Point((sortedRectangleList.Values[sortedRectangleList.Count - 1].Left + sortedRectangleList.Values[sortedRectangleList.Count - 1].Right) / 2, (sortedRectangleList.Values[sortedRectangleList.Count - 1].Top + sortedRectangleList.Values[sortedRectangleList.Count - 1].Bottom) / 2));
 
                         image.Draw(sortedRectangleList.Values[0], new Gray(200), 5);
                         image.Draw(sortedRectangleList.Values[sortedRectangleList.Count - 1], new Gray(200), 5);
