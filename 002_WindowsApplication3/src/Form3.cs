@@ -1,16 +1,78 @@
 using System;
 
+using System.Drawing;
 using System.Windows.Forms;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
-using WiimoteLib;
 using System.Timers;
-using motiontracking;
+using webcamtracking;
 using GestionBluetooth;
 
 
 namespace WindowsApplication3
 {
+    public partial class Form3 : Form
+    {
+        private Webcam webcam = new Webcam();
+        private WiiMoteConnection wiiMoteConnection = new WiiMoteConnection();
+        private volatile bool imageEnAttente;       // une image attend encore le thread de l'interface
+
+        public Form3()
+        {
+            InitializeComponent();
+            webcam.WebcamChanged += new Webcam.WebcamChangedHandler(webcam_WebcamChanged);
+            wiiMoteConnection.WiiMoteConnectionChanged += new WiiMoteConnection.WiiMoteConnectionChangedHandler(wiiMoteConnection_WiiMoteConnectionChanged);
+        }
+
+        private void Form3_Load(object sender, EventArgs e)
+        {
+            webcam.Connect();
+            webcam.TrackFingers();
+        }
+
+        private void Form3_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            webcam.Disconnect();
+        }
+
+        // Arrive sur le thread de capture : l'image et les positions passent au thread de l'interface,
+        // et tant qu'une image l'attend, les suivantes sont sautées
+        private void webcam_WebcamChanged(object sender, OnWebcamChangedEventArgs e)
+        {
+            if (imageEnAttente)
+            {
+                e.image.Dispose();
+                return;
+            }
+            imageEnAttente = true;
+            string positions = string.Join("  ", e.diodesPosition);
+            BeginInvoke((MethodInvoker)delegate
+            {
+                Image ancienne = pictureBoxWebcam.Image;
+                pictureBoxWebcam.Image = e.image;
+                if (ancienne != null)
+                    ancienne.Dispose();
+                labelDiodes.Text = "Diodes : " + positions;
+                imageEnAttente = false;
+            });
+        }
+
+        private void buttonConnect_Click(object sender, EventArgs e)
+        {
+            wiiMoteConnection.Connect();
+        }
+
+        private void buttonDisconnect_Click(object sender, EventArgs e)
+        {
+            wiiMoteConnection.Disconnect();
+        }
+
+        private void wiiMoteConnection_WiiMoteConnectionChanged(object sender, OnWiiMoteConnectionChangedEventArgs e)
+        {
+            labelWiiMotes.Text = "WiiMotes : " + e.NbWiiMoteConnected;
+        }
+    }
+
     class WiiMoteConnection
     {
         public delegate void WiiMoteConnectionChangedHandler(object sender, OnWiiMoteConnectionChangedEventArgs e);
