@@ -98,7 +98,11 @@ namespace WindowsApplication3
                     {
                         try
                         {
+                            int nbPeriph = btPeriph.ListePeriph.Count;
                             btPeriph.DeconnecterPeripherique(IntPtr.Zero, btPeriph.ListePeriph[nWii]);
+                            // The next entry moves into the dropped one's place: look at the same index again.
+                            if (btPeriph.ListePeriph.Count < nbPeriph)
+                                nWii--;
                         }
                         catch
                         {
@@ -154,10 +158,7 @@ namespace WindowsApplication3
 
             }
 
-            
-
-
-
+            RaiseWiiMoteConnectionChangedEvent(new OnWiiMoteConnectionChangedEventArgs(nbWiiMoteConnected));
         }
 
 
@@ -190,6 +191,7 @@ namespace WindowsApplication3
                 else
                     nWii++;
             }
+            RaiseWiiMoteConnectionChangedEvent(new OnWiiMoteConnectionChangedEventArgs(0));
         }
 
         public void RaiseWiiMoteConnectionChangedEvent(OnWiiMoteConnectionChangedEventArgs e)
