@@ -52,13 +52,15 @@ typedef struct {
     void *hRadio;
 } DEVICE_SEARCH_PARAMS;
 
-typedef struct { intptr_t handle; int radio; DEVICE_SEARCH_PARAMS params; int next; } FIND;
+typedef struct { intptr_t handle; DEVICE_SEARCH_PARAMS params; int next; } FIND;
 
 static char loaded[4096];
 static int has_radio, nb_devices;
 static RADIO_INFO radio;
 static DEVICE_INFO devices[MAX_DEVICES];
 static FIND finds[MAX_FINDS];
+static intptr_t radio_finds[MAX_FINDS];     /* radio searches not closed yet, the oldest overwritten */
+static int radio_find_next;
 static intptr_t last_handle = 1;
 
 /* UTF-8 text to a zero-ended UTF-16 name, characters of the BMP only */
@@ -154,39 +156,35 @@ static FIND *find(intptr_t handle)
     return NULL;
 }
 
-static FIND *open_find(int is_radio)
+static FIND *open_find(void)
 {
-    FIND *f = NULL;
-    for (int i = 0; i < MAX_FINDS && f == NULL; i++)
-        if (finds[i].handle == 0) f = &finds[i];
-    if (f == NULL) return NULL;
-    memset(f, 0, sizeof *f);
-    f->handle = ++last_handle;
-    f->radio = is_radio;
-    return f;
-}
-
-static int close_find(void *hFind, int is_radio)
-{
-    FIND *f = find((intptr_t)hFind);
-    if (f == NULL || f->radio != is_radio) return 0;
-    f->handle = 0;
-    return 1;
+    for (int i = 0; i < MAX_FINDS; i++)
+        if (finds[i].handle == 0) {
+            memset(&finds[i], 0, sizeof finds[i]);
+            finds[i].handle = ++last_handle;
+            return &finds[i];
+        }
+    return NULL;
 }
 
 void *BluetoothFindFirstRadio(FIND_RADIO_PARAMS *pbtfrp, void **phRadio)
 {
-    FIND *f;
     *phRadio = NULL;
-    if (pbtfrp == NULL || pbtfrp->dwSize != sizeof *pbtfrp || !radio_ok(NULL) || (f = open_find(1)) == NULL)
+    if (pbtfrp == NULL || pbtfrp->dwSize != sizeof *pbtfrp || !radio_ok(NULL))
         return NULL;
     *phRadio = RADIO_HANDLE;
-    return (void *)f->handle;
+    radio_finds[radio_find_next++ % MAX_FINDS] = ++last_handle;
+    return (void *)last_handle;
 }
 
 BOOL BluetoothFindRadioClose(void *hFind)
 {
-    return close_find(hFind, 1);
+    for (int i = 0; i < MAX_FINDS; i++)
+        if (hFind != NULL && radio_finds[i] == (intptr_t)hFind) {
+            radio_finds[i] = 0;
+            return 1;
+        }
+    return 0;
 }
 
 uint32_t BluetoothGetRadioInfo(void *hRadio, RADIO_INFO *pRadioInfo)
@@ -208,7 +206,7 @@ static int wanted(const DEVICE_SEARCH_PARAMS *p, const DEVICE_INFO *d)
 BOOL BluetoothFindNextDevice(void *hFind, DEVICE_INFO *pbtdi)
 {
     FIND *f = find((intptr_t)hFind);
-    if (f == NULL || f->radio || pbtdi == NULL || pbtdi->dwSize != sizeof *pbtdi) return 0;
+    if (f == NULL || pbtdi == NULL || pbtdi->dwSize != sizeof *pbtdi) return 0;
     load();
     while (f->next < nb_devices) {
         DEVICE_INFO *d = &devices[f->next++];
@@ -225,7 +223,7 @@ void *BluetoothFindFirstDevice(DEVICE_SEARCH_PARAMS *pbtsp, DEVICE_INFO *pbtdi)
     SYSTEMTIME seen;
     FIND *f;
     if (pbtsp == NULL || pbtsp->dwSize != sizeof *pbtsp || pbtdi == NULL || pbtdi->dwSize != sizeof *pbtdi
-        || !radio_ok(pbtsp->hRadio) || (f = open_find(0)) == NULL)
+        || !radio_ok(pbtsp->hRadio) || (f = open_find()) == NULL)
         return NULL;
     f->params = *pbtsp;
     now(&seen);
@@ -240,7 +238,10 @@ void *BluetoothFindFirstDevice(DEVICE_SEARCH_PARAMS *pbtsp, DEVICE_INFO *pbtdi)
 
 BOOL BluetoothFindDeviceClose(void *hFind)
 {
-    return close_find(hFind, 0);
+    FIND *f = find((intptr_t)hFind);
+    if (f == NULL) return 0;
+    f->handle = 0;
+    return 1;
 }
 
 uint32_t BluetoothGetDeviceInfo(void *hRadio, DEVICE_INFO *pbtdi)
