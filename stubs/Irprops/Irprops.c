@@ -93,6 +93,7 @@ static void load(void)
     has_radio = nb_devices = 0;
     if (!*path || (f = fopen(path, "r")) == NULL) return;
     while (fgets(line, sizeof line, f)) {
+        name = 0;
         if (sscanf(line, "%15s", kind) != 1) continue;
         if (strcmp(kind, "radio") == 0
             && sscanf(line, "%*s %llx %x %u %u %n", &address, &cls, &manufacturer, &lmp, &name) == 4 && name) {
