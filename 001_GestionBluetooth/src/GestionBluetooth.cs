@@ -65,7 +65,7 @@ namespace GestionBluetooth
         static extern IntPtr BluetoothFindFirstRadio(ref BluetoothFindRadioParams pbtfrp, out IntPtr phRadio);
 
         [DllImport("Irprops.cpl")]
-        static extern bool BluetoothFindRadioClose(ref IntPtr hFind);
+        static extern bool BluetoothFindRadioClose(IntPtr hFind);
 
         /* ********************
          * Constructeur 
@@ -75,10 +75,11 @@ namespace GestionBluetooth
         {
             BluetoothFindRadioParams    btfrp = new BluetoothFindRadioParams();
             btfrp.Initialiser();
+            IntPtr                      rechercheRadio = BluetoothFindFirstRadio(ref btfrp, out matHandle);
                      
             // A non-zero handle means at least one radio was found, and only then is the radio
             // information read.
-            if (BluetoothFindFirstRadio(ref btfrp, out matHandle).ToInt32() > 0)
+            if (rechercheRadio != IntPtr.Zero)
             {
                 bluetoothRadioInfo = new BluetoothRadioInfo();
                 bluetoothRadioInfo.Initialiser();
@@ -87,11 +88,11 @@ namespace GestionBluetooth
                 // whatever the struct already held.
                 UInt32 resul = BluetoothGetRadioInfo(matHandle, ref bluetoothRadioInfo);
 
-                BluetoothFindRadioClose(ref matHandle);
+                BluetoothFindRadioClose(rechercheRadio);
             }
             else 
             {
-                BluetoothFindRadioClose(ref matHandle);
+                BluetoothFindRadioClose(rechercheRadio);
             }     
         }
 
@@ -370,7 +371,7 @@ namespace GestionBluetooth
 
             // The first call already fills the record with one device, so that device is added
             // before the loop asks for the next ones.
-            if (result.ToInt32() > 0)
+            if (result != IntPtr.Zero)
             {
                 // The record is a struct, so Add stores a copy. Reusing the same variable for the
                 // next device does not change entries already in the list.

@@ -52,16 +52,14 @@ typedef struct {
     void *hRadio;
 } DEVICE_SEARCH_PARAMS;
 
-typedef struct { intptr_t handle; DEVICE_SEARCH_PARAMS params; int next; } FIND;
+/* a radio or device search; its handle is the record's address */
+typedef struct { int open, radio; DEVICE_SEARCH_PARAMS params; int next; } FIND;
 
 static char loaded[4096];
 static int has_radio, nb_devices;
 static RADIO_INFO radio;
 static DEVICE_INFO devices[MAX_DEVICES];
 static FIND finds[MAX_FINDS];
-static intptr_t radio_finds[MAX_FINDS];     /* radio searches not closed yet, the oldest overwritten */
-static int radio_find_next;
-static intptr_t last_handle = 1;
 
 /* UTF-8 text to a zero-ended UTF-16 name, characters of the BMP only */
 static void to_utf16(const char *s, uint16_t *out)
@@ -150,19 +148,20 @@ static DEVICE_INFO *device(uint64_t address)
     return NULL;
 }
 
-static FIND *find(intptr_t handle)
+static FIND *find(void *handle, int radio)
 {
     for (int i = 0; i < MAX_FINDS; i++)
-        if (handle != 0 && finds[i].handle == handle) return &finds[i];
+        if (handle == &finds[i] && finds[i].open && finds[i].radio == radio) return &finds[i];
     return NULL;
 }
 
-static FIND *open_find(void)
+static FIND *open_find(int radio)
 {
     for (int i = 0; i < MAX_FINDS; i++)
-        if (finds[i].handle == 0) {
+        if (!finds[i].open) {
             memset(&finds[i], 0, sizeof finds[i]);
-            finds[i].handle = ++last_handle;
+            finds[i].open = 1;
+            finds[i].radio = radio;
             return &finds[i];
         }
     return NULL;
@@ -170,22 +169,20 @@ static FIND *open_find(void)
 
 void *BluetoothFindFirstRadio(FIND_RADIO_PARAMS *pbtfrp, void **phRadio)
 {
+    FIND *f;
     *phRadio = NULL;
-    if (pbtfrp == NULL || pbtfrp->dwSize != sizeof *pbtfrp || !radio_ok(NULL))
+    if (pbtfrp == NULL || pbtfrp->dwSize != sizeof *pbtfrp || !radio_ok(NULL) || (f = open_find(1)) == NULL)
         return NULL;
     *phRadio = RADIO_HANDLE;
-    radio_finds[radio_find_next++ % MAX_FINDS] = ++last_handle;
-    return (void *)last_handle;
+    return f;
 }
 
 BOOL BluetoothFindRadioClose(void *hFind)
 {
-    for (int i = 0; i < MAX_FINDS; i++)
-        if (hFind != NULL && radio_finds[i] == (intptr_t)hFind) {
-            radio_finds[i] = 0;
-            return 1;
-        }
-    return 0;
+    FIND *f = find(hFind, 1);
+    if (f == NULL) return 0;
+    f->open = 0;
+    return 1;
 }
 
 uint32_t BluetoothGetRadioInfo(void *hRadio, RADIO_INFO *pRadioInfo)
@@ -206,7 +203,7 @@ static int wanted(const DEVICE_SEARCH_PARAMS *p, const DEVICE_INFO *d)
 
 BOOL BluetoothFindNextDevice(void *hFind, DEVICE_INFO *pbtdi)
 {
-    FIND *f = find((intptr_t)hFind);
+    FIND *f = find(hFind, 0);
     if (f == NULL || pbtdi == NULL || pbtdi->dwSize != sizeof *pbtdi) return 0;
     load();
     while (f->next < nb_devices) {
@@ -224,24 +221,24 @@ void *BluetoothFindFirstDevice(DEVICE_SEARCH_PARAMS *pbtsp, DEVICE_INFO *pbtdi)
     SYSTEMTIME seen;
     FIND *f;
     if (pbtsp == NULL || pbtsp->dwSize != sizeof *pbtsp || pbtdi == NULL || pbtdi->dwSize != sizeof *pbtdi
-        || !radio_ok(pbtsp->hRadio) || (f = open_find()) == NULL)
+        || !radio_ok(pbtsp->hRadio) || (f = open_find(0)) == NULL)
         return NULL;
     f->params = *pbtsp;
     now(&seen);
     for (int i = 0; i < nb_devices; i++)
         if (wanted(pbtsp, &devices[i])) devices[i].stLastSeen = seen;
-    if (!BluetoothFindNextDevice((void *)f->handle, pbtdi)) {
-        f->handle = 0;
+    if (!BluetoothFindNextDevice(f, pbtdi)) {
+        f->open = 0;
         return NULL;
     }
-    return (void *)f->handle;
+    return f;
 }
 
 BOOL BluetoothFindDeviceClose(void *hFind)
 {
-    FIND *f = find((intptr_t)hFind);
+    FIND *f = find(hFind, 0);
     if (f == NULL) return 0;
-    f->handle = 0;
+    f->open = 0;
     return 1;
 }
 
