@@ -75,11 +75,13 @@ namespace WindowsApplication3.Tests
             Frame(new[] { new Rectangle(50, 50, 2, 2), new Rectangle(500, 100, 40, 40), new Rectangle(100, 400, 40, 4), new Rectangle(600, 300, 4, 40) },
                 new Rectangle(295, 195, 10, 10));
             List<Point> positions;
-            Track(out positions);
+            OnWebcamChangedEventArgs e = Track(out positions);
 
             Assert.Equal(2, positions.Count);
             AssertNear(new Point(300, 200), positions[0]);
             AssertNear(new Point(300, 200), positions[1]);
+            // The erosion wipes the speck from the image shown
+            Assert.Equal(0, e.image.GetPixel(50, 50).R);
         }
 
         [Fact]

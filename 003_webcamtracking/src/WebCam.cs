@@ -84,8 +84,8 @@ namespace webcamtracking
                 
                 // application de la transformation "the real treshold"
                 image = image.ThresholdBinary(new Gray(150), new Gray(255));
-                image.Erode(1);
-                image.Dilate(3);
+                image = image.Erode(1);
+                image = image.Dilate(3);
 
                 Gray canny_threshold = new Gray(180);
                 Gray canny_threshold_linking = new Gray(120);
