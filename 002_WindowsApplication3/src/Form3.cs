@@ -153,7 +153,7 @@ namespace WindowsApplication3
                     }
                 }
                 boucleEssai++;
-                if ((boucleEssai > 1) && (nbWiiMoteConnected < 2))
+                if ((boucleEssai < 2) && (nbWiiMoteConnected < 2))
                     result = MessageBox.Show(@"Press simultaneously on the ""1"" and ""2"" buttons of the wiimotes", "WiiMotes connection", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
 
             }
