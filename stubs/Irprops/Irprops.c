@@ -167,6 +167,14 @@ static FIND *open_find(int radio)
     return NULL;
 }
 
+static BOOL close_find(void *handle, int radio)
+{
+    FIND *f = find(handle, radio);
+    if (f == NULL) return 0;
+    f->open = 0;
+    return 1;
+}
+
 void *BluetoothFindFirstRadio(FIND_RADIO_PARAMS *pbtfrp, void **phRadio)
 {
     FIND *f;
@@ -179,10 +187,7 @@ void *BluetoothFindFirstRadio(FIND_RADIO_PARAMS *pbtfrp, void **phRadio)
 
 BOOL BluetoothFindRadioClose(void *hFind)
 {
-    FIND *f = find(hFind, 1);
-    if (f == NULL) return 0;
-    f->open = 0;
-    return 1;
+    return close_find(hFind, 1);
 }
 
 uint32_t BluetoothGetRadioInfo(void *hRadio, RADIO_INFO *pRadioInfo)
@@ -236,10 +241,7 @@ void *BluetoothFindFirstDevice(DEVICE_SEARCH_PARAMS *pbtsp, DEVICE_INFO *pbtdi)
 
 BOOL BluetoothFindDeviceClose(void *hFind)
 {
-    FIND *f = find(hFind, 0);
-    if (f == NULL) return 0;
-    f->open = 0;
-    return 1;
+    return close_find(hFind, 0);
 }
 
 uint32_t BluetoothGetDeviceInfo(void *hRadio, DEVICE_INFO *pbtdi)
