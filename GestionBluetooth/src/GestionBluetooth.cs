@@ -86,7 +86,7 @@ namespace GestionBluetooth
 
                 // The result code is not checked. If the call fails, the properties return
                 // whatever the struct already held.
-                UInt32 resul = BluetoothGetRadioInfo(matHandle, ref bluetoothRadioInfo);
+                BluetoothGetRadioInfo(matHandle, ref bluetoothRadioInfo);
 
                 BluetoothFindRadioClose(rechercheRadio);
             }
@@ -217,8 +217,8 @@ namespace GestionBluetooth
                     // A year of zero means the time was never set, and it maps to the default
                     // DateTime.
                     if (systemTime.year != 0)
-                        retour = new DateTime((int)systemTime.year, (int)systemTime.month, (int)systemTime.day,
-                                        (int)systemTime.hour, (int)systemTime.minute, (int)systemTime.second);
+                        retour = new DateTime(systemTime.year, systemTime.month, systemTime.day,
+                                        systemTime.hour, systemTime.minute, systemTime.second);
                     else
                         retour = new DateTime();
                 }
@@ -392,19 +392,17 @@ namespace GestionBluetooth
         /* Connecter un périphérique Bluetooth */
         public void ConnecterPeripherique(IntPtr matHandle, BluetoothDeviceInfo bluetoothDeviceInfo, Guid guid)
         {
-            UInt32                      retourService;
-
             // The service is enabled only for a device that is not already connected. In both
             // cases the record is read again below.
             if (!bluetoothDeviceInfo.fConnected)
             {
-                retourService = BluetoothSetServiceState(matHandle, ref bluetoothDeviceInfo, ref guid,
+                BluetoothSetServiceState(matHandle, ref bluetoothDeviceInfo, ref guid,
                   DwServiceFlags.BLUETOOTH_SERVICE_ENABLE);
             }
             
             // This blocks the calling thread for five seconds.
             System.Threading.Thread.Sleep(5000);       // Temporisation nécessaire avant requête getDevice
-            retourService = BluetoothGetDeviceInfo(matHandle, ref bluetoothDeviceInfo);
+            BluetoothGetDeviceInfo(matHandle, ref bluetoothDeviceInfo);
             
             // Every list entry whose address matches is replaced with the refreshed record, so the
             // list reflects the state after the service change.
@@ -485,17 +483,17 @@ namespace GestionBluetooth
         /// </summary>
         public object Clone()
         {
-            object bcOb = this.MemberwiseClone();
+            BluetoothPeriphListe bcOb = (BluetoothPeriphListe)this.MemberwiseClone();
 
             List<BluetoothPeriph.BluetoothDeviceInfo> copieListe = new List<BluetoothPeriph.BluetoothDeviceInfo>();
 
-            for (int i = 0; i < ((BluetoothPeriphListe)bcOb).listePeripheriques.Count; i++)
+            for (int i = 0; i < bcOb.listePeripheriques.Count; i++)
             {
                 // The elements are structs, so each one is copied by value into the new list.
-                copieListe.Add(((BluetoothPeriphListe)bcOb).listePeripheriques[i]);
+                copieListe.Add(bcOb.listePeripheriques[i]);
             }
 
-            ((BluetoothPeriphListe)bcOb).listePeripheriques = copieListe;
+            bcOb.listePeripheriques = copieListe;
 
             return bcOb;
         }
