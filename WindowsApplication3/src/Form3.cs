@@ -200,7 +200,7 @@ namespace WindowsApplication3
             {
                 lock (WiiMoteConnectionChanged)
                 {
-                    WiiMoteConnectionChanged((object)this, e);
+                    WiiMoteConnectionChanged(this, e);
                 }
             }
         }
