@@ -65,7 +65,7 @@ namespace GestionBluetooth
         static extern IntPtr BluetoothFindFirstRadio(ref BluetoothFindRadioParams pbtfrp, out IntPtr phRadio);
 
         [DllImport("Irprops.cpl")]
-        static extern bool BluetoothFindRadioClose(IntPtr hFind);
+        static extern bool BluetoothFindRadioClose(ref IntPtr hFind);
 
         /* ********************
          * Constructeur 
@@ -75,24 +75,23 @@ namespace GestionBluetooth
         {
             BluetoothFindRadioParams    btfrp = new BluetoothFindRadioParams();
             btfrp.Initialiser();
-            IntPtr                      rechercheRadio = BluetoothFindFirstRadio(ref btfrp, out matHandle);
                      
             // A non-zero handle means at least one radio was found, and only then is the radio
             // information read.
-            if (rechercheRadio != IntPtr.Zero)
+            if (BluetoothFindFirstRadio(ref btfrp, out matHandle).ToInt32() > 0)
             {
                 bluetoothRadioInfo = new BluetoothRadioInfo();
                 bluetoothRadioInfo.Initialiser();
 
                 // The result code is not checked. If the call fails, the properties return
                 // whatever the struct already held.
-                BluetoothGetRadioInfo(matHandle, ref bluetoothRadioInfo);
+                UInt32 resul = BluetoothGetRadioInfo(matHandle, ref bluetoothRadioInfo);
 
-                BluetoothFindRadioClose(rechercheRadio);
+                BluetoothFindRadioClose(ref matHandle);
             }
             else 
             {
-                BluetoothFindRadioClose(rechercheRadio);
+                BluetoothFindRadioClose(ref matHandle);
             }     
         }
 
@@ -217,8 +216,8 @@ namespace GestionBluetooth
                     // A year of zero means the time was never set, and it maps to the default
                     // DateTime.
                     if (systemTime.year != 0)
-                        retour = new DateTime(systemTime.year, systemTime.month, systemTime.day,
-                                        systemTime.hour, systemTime.minute, systemTime.second);
+                        retour = new DateTime((int)systemTime.year, (int)systemTime.month, (int)systemTime.day,
+                                        (int)systemTime.hour, (int)systemTime.minute, (int)systemTime.second);
                     else
                         retour = new DateTime();
                 }
@@ -371,7 +370,7 @@ namespace GestionBluetooth
 
             // The first call already fills the record with one device, so that device is added
             // before the loop asks for the next ones.
-            if (result != IntPtr.Zero)
+            if (result.ToInt32() > 0)
             {
                 // The record is a struct, so Add stores a copy. Reusing the same variable for the
                 // next device does not change entries already in the list.
@@ -392,17 +391,19 @@ namespace GestionBluetooth
         /* Connecter un périphérique Bluetooth */
         public void ConnecterPeripherique(IntPtr matHandle, BluetoothDeviceInfo bluetoothDeviceInfo, Guid guid)
         {
+            UInt32                      retourService;
+
             // The service is enabled only for a device that is not already connected. In both
             // cases the record is read again below.
             if (!bluetoothDeviceInfo.fConnected)
             {
-                BluetoothSetServiceState(matHandle, ref bluetoothDeviceInfo, ref guid,
+                retourService = BluetoothSetServiceState(matHandle, ref bluetoothDeviceInfo, ref guid,
                   DwServiceFlags.BLUETOOTH_SERVICE_ENABLE);
             }
             
             // This blocks the calling thread for five seconds.
             System.Threading.Thread.Sleep(5000);       // Temporisation nécessaire avant requête getDevice
-            BluetoothGetDeviceInfo(matHandle, ref bluetoothDeviceInfo);
+            retourService = BluetoothGetDeviceInfo(matHandle, ref bluetoothDeviceInfo);
             
             // Every list entry whose address matches is replaced with the refreshed record, so the
             // list reflects the state after the service change.
@@ -483,17 +484,17 @@ namespace GestionBluetooth
         /// </summary>
         public object Clone()
         {
-            BluetoothPeriphListe bcOb = (BluetoothPeriphListe)this.MemberwiseClone();
+            object bcOb = this.MemberwiseClone();
 
             List<BluetoothPeriph.BluetoothDeviceInfo> copieListe = new List<BluetoothPeriph.BluetoothDeviceInfo>();
 
-            for (int i = 0; i < bcOb.listePeripheriques.Count; i++)
+            for (int i = 0; i < ((BluetoothPeriphListe)bcOb).listePeripheriques.Count; i++)
             {
                 // The elements are structs, so each one is copied by value into the new list.
-                copieListe.Add(bcOb.listePeripheriques[i]);
+                copieListe.Add(((BluetoothPeriphListe)bcOb).listePeripheriques[i]);
             }
 
-            bcOb.listePeripheriques = copieListe;
+            ((BluetoothPeriphListe)bcOb).listePeripheriques = copieListe;
 
             return bcOb;
         }

@@ -21,6 +21,7 @@
 #define ERROR_NOT_FOUND 1168
 #define ERROR_REVISION_MISMATCH 1306
 #define RADIO_HANDLE ((void *)1)
+#define RADIO_FIND ((void *)(MAX_FINDS + 1))   /* the one radio search: it keeps no state */
 
 typedef int32_t BOOL;
 typedef struct { int16_t year, month, dayOfWeek, day, hour, minute, second, millisecond; } SYSTEMTIME;
@@ -52,8 +53,8 @@ typedef struct {
     void *hRadio;
 } DEVICE_SEARCH_PARAMS;
 
-/* a radio or device search; its handle is the record's address */
-typedef struct { int open, radio; DEVICE_SEARCH_PARAMS params; int next; } FIND;
+/* a device search; its handle is its slot's number plus one */
+typedef struct { int open; DEVICE_SEARCH_PARAMS params; int next; } FIND;
 
 static char loaded[4096];
 static int has_radio, nb_devices;
@@ -148,46 +149,41 @@ static DEVICE_INFO *device(uint64_t address)
     return NULL;
 }
 
-static FIND *find(void *handle, int radio)
+static FIND *find(void *handle)
 {
-    for (int i = 0; i < MAX_FINDS; i++)
-        if (handle == &finds[i] && finds[i].open && finds[i].radio == radio) return &finds[i];
-    return NULL;
+    intptr_t i = (intptr_t)handle - 1;
+    return i >= 0 && i < MAX_FINDS && finds[i].open ? &finds[i] : NULL;
 }
 
-static FIND *open_find(int radio)
+static FIND *open_find(void)
 {
     for (int i = 0; i < MAX_FINDS; i++)
         if (!finds[i].open) {
             memset(&finds[i], 0, sizeof finds[i]);
             finds[i].open = 1;
-            finds[i].radio = radio;
             return &finds[i];
         }
     return NULL;
 }
 
-static BOOL close_find(void *handle, int radio)
+static void *handle(FIND *f)
 {
-    FIND *f = find(handle, radio);
-    if (f == NULL) return 0;
-    f->open = 0;
-    return 1;
+    return (void *)(f - finds + 1);
 }
 
 void *BluetoothFindFirstRadio(FIND_RADIO_PARAMS *pbtfrp, void **phRadio)
 {
-    FIND *f;
     *phRadio = NULL;
-    if (pbtfrp == NULL || pbtfrp->dwSize != sizeof *pbtfrp || !radio_ok(NULL) || (f = open_find(1)) == NULL)
+    if (pbtfrp == NULL || pbtfrp->dwSize != sizeof *pbtfrp || !radio_ok(NULL))
         return NULL;
     *phRadio = RADIO_HANDLE;
-    return f;
+    return RADIO_FIND;
 }
 
+/* any other value than the radio search's handle closes nothing */
 BOOL BluetoothFindRadioClose(void *hFind)
 {
-    return close_find(hFind, 1);
+    return hFind == RADIO_FIND;
 }
 
 uint32_t BluetoothGetRadioInfo(void *hRadio, RADIO_INFO *pRadioInfo)
@@ -208,7 +204,7 @@ static int wanted(const DEVICE_SEARCH_PARAMS *p, const DEVICE_INFO *d)
 
 BOOL BluetoothFindNextDevice(void *hFind, DEVICE_INFO *pbtdi)
 {
-    FIND *f = find(hFind, 0);
+    FIND *f = find(hFind);
     if (f == NULL || pbtdi == NULL || pbtdi->dwSize != sizeof *pbtdi) return 0;
     load();
     while (f->next < nb_devices) {
@@ -226,22 +222,25 @@ void *BluetoothFindFirstDevice(DEVICE_SEARCH_PARAMS *pbtsp, DEVICE_INFO *pbtdi)
     SYSTEMTIME seen;
     FIND *f;
     if (pbtsp == NULL || pbtsp->dwSize != sizeof *pbtsp || pbtdi == NULL || pbtdi->dwSize != sizeof *pbtdi
-        || !radio_ok(pbtsp->hRadio) || (f = open_find(0)) == NULL)
+        || !radio_ok(pbtsp->hRadio) || (f = open_find()) == NULL)
         return NULL;
     f->params = *pbtsp;
     now(&seen);
     for (int i = 0; i < nb_devices; i++)
         if (wanted(pbtsp, &devices[i])) devices[i].stLastSeen = seen;
-    if (!BluetoothFindNextDevice(f, pbtdi)) {
+    if (!BluetoothFindNextDevice(handle(f), pbtdi)) {
         f->open = 0;
         return NULL;
     }
-    return f;
+    return handle(f);
 }
 
 BOOL BluetoothFindDeviceClose(void *hFind)
 {
-    return close_find(hFind, 0);
+    FIND *f = find(hFind);
+    if (f == NULL) return 0;
+    f->open = 0;
+    return 1;
 }
 
 uint32_t BluetoothGetDeviceInfo(void *hRadio, DEVICE_INFO *pbtdi)
