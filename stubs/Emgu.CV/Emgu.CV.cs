@@ -109,9 +109,14 @@ namespace Emgu.CV
             return With(PixelOps.Canny(data, width, height, Level(threshLinking), Level(thresh)));
         }
 
-        public Contour<Point> FindContours(CHAIN_APPROX_METHOD method, RETR_TYPE type)
+        public Contour<Point> FindContours()
         {
             return PixelOps.Contours(data, width, height);
+        }
+
+        public Contour<Point> FindContours(CHAIN_APPROX_METHOD method, RETR_TYPE type)
+        {
+            return FindContours();
         }
 
         public void Draw(Rectangle rect, TColor color, int thickness)

@@ -92,7 +92,8 @@ namespace webcamtracking
                 // Edges above 180 start a contour, and weaker edges down to 120 only extend one.
                 Image<Gray, byte> res = image.Canny(canny_threshold, canny_threshold_linking);
 
-                Contour<Point> contours = res.FindContours(Emgu.CV.CvEnum.CHAIN_APPROX_METHOD.CV_LINK_RUNS, Emgu.CV.CvEnum.RETR_TYPE.CV_RETR_TREE);
+                Contour<Point> contours = res.FindContours();
+                contours = res.FindContours(Emgu.CV.CvEnum.CHAIN_APPROX_METHOD.CV_LINK_RUNS, Emgu.CV.CvEnum.RETR_TYPE.CV_RETR_TREE);
 
                 int cpt = 0;
 
@@ -110,9 +111,9 @@ namespace webcamtracking
                             { 
                                 // The aspect ratio must lie between 1/3 and 3, which keeps roughly
                                 // square blobs.
-                                if ((float)contours.BoundingRectangle.Width/contours.BoundingRectangle.Height > 0.333)
+                                if ((float)contours.BoundingRectangle.Width/(float)contours.BoundingRectangle.Height > 0.333)
                                 {
-                                    if ((float)contours.BoundingRectangle.Width/contours.BoundingRectangle.Height < 3)
+                                    if ((float)contours.BoundingRectangle.Width/(float)contours.BoundingRectangle.Height < 3)
                                     {                           
                                         // Spots are keyed by their left edge, plus a fraction
                                         // under 0.1 (height over ten frame heights) to break ties.
