@@ -200,7 +200,7 @@ namespace WindowsApplication3
             {
                 lock (WiiMoteConnectionChanged)
                 {
-                    WiiMoteConnectionChanged(this, e);
+                    WiiMoteConnectionChanged((object)this, e);
                 }
             }
         }
